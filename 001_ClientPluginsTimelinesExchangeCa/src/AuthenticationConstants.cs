@@ -1,0 +1,23 @@
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Constants used for authentication
+    /// </summary>
+    public static class AuthenticationConstants
+    {
+        /// <summary>
+        /// The Client ID is used by the application to uniquely identify itself to the v2.0 authentication endpoint.
+        /// </summary>
+        public const string ClientId = "YOUR_CLIENT_ID";
+
+        /// <summary>
+        /// RedirectUri is the URI where Azure AD will return OAuth responses.
+        /// </summary>
+        public const string ReplyUri = "http://localhost";
+
+        /// <summary>
+        /// Scopes for Graph.
+        /// </summary>
+        public static string[] GraphScopes = { "user.read", "Calendars.Read", "MailboxSettings.Read" };
+  }
+}

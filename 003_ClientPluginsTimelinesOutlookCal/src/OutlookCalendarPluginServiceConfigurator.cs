@@ -1,0 +1,16 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            // Registered as singletons, so one loader and one fetcher are shared by every
+            // resolution for the container's lifetime.
+            services.AddSingleton<OutlookCalendarDayViewLoader>();
+            services.AddSingleton<OutlookCalendarActivityFetcher>();
+        }
+    }
+}
