@@ -20,7 +20,7 @@ namespace Plugins.AutoCAD
 			return (StringComparer.OrdinalIgnoreCase.Equals(application.ProcessName, "acad"));
         }
 
-		private DocumentInfo GetDocumentInfo()
+		protected override DocumentInfo GetDocumentInfo()
 		{
 			DocumentInfo documentInfo = null;
 			dynamic autocad = null;
