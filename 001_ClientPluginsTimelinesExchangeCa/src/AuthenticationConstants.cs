@@ -19,5 +19,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// Scopes for Graph.
         /// </summary>
         public static string[] GraphScopes = { "user.read", "Calendars.Read", "MailboxSettings.Read" };
+
+        /// <summary>
+        /// Base address of Microsoft Graph; a setting, so a run can point it at another server.
+        /// </summary>
+        public static string GraphBaseAddress = "https://graph.microsoft.com/";
   }
 }

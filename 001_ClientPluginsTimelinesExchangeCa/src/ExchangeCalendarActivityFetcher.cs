@@ -56,8 +56,8 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         var lastDayTime = new DateTime(endDate / 10000, endDate / 100 % 100, endDate % 100, 0, 0, 0, DateTimeKind.Local).AddDays(1);
 
         var task = Task.Run(() =>
-            _office365CalenderService.GetItems(_credentials, firstDayTime, lastDayTime, CancellationToken.None));
-        // Blocks the enumerating thread until the service call finishes; a failure in GetItems
+            _office365CalenderService.GetCalendarItems(firstDayTime, lastDayTime));
+        // Blocks the enumerating thread until the service call finishes; a failure in GetCalendarItems
         // surfaces here as an AggregateException.
         task.Wait();
         var items = task.Result;
@@ -68,15 +68,15 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
             {
                 return new
                 {
-                    i.Subject,
-                    i.IsAllDay,
-                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.Start),
-                    i.Start,
-                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.End),
-                    i.End,
-                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(i.Start).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
-                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.Start).Date,
-                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.End).Date,
+                    Subject = i.subject,
+                    IsAllDay = i.isAllDay,
+                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime),
+                    Start = i.start.dateTime,
+                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.end.dateTime),
+                    End = i.end.dateTime,
+                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
+                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime).Date,
+                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.end.dateTime).Date,
                 };
             });
             // Keeps items that overlap the requested range after the start-of-day shift, not
@@ -105,7 +105,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
                 foreach (var calendarItem in calendarItems)
                 {
                     var activity = _timelineEntityFactory.Create<Activity>(timeline);
-                    activity.Name = calendarItem.Subject ?? string.Empty;
+                    activity.DisplayName = calendarItem.Subject ?? string.Empty;
                     activity.StartTime = calendarItem.MappedDateTime;
                     // End times get one extra millisecond, so an item ending exactly where another
                     // starts still touches it.

@@ -55,7 +55,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 
             if (timeline != null)
             {
-                var task = Task.Run(() => _office365CalenderService.GetItems(_credentials, fromLocalTime, toLocalTime, CancellationToken.None));
+                var task = Task.Run(() => _office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime));
                 task.Wait();
                 var items = task.Result;
 
@@ -65,10 +65,10 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     foreach (var item in items)
                     {
                         var activity = _timelineEntityFactory.Create<Activity>(timeline);
-                        activity.Name = item.Subject ?? string.Empty;
+                        activity.DisplayName = item.subject ?? string.Empty;
 
-                        var startTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.Start);
-                        var endTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.End);
+                        var startTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.start.dateTime);
+                        var endTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.end.dateTime);
 
                         // Overlap is tested on the shifted times, inclusive at both ends, so an
                         // item touching either boundary is kept.

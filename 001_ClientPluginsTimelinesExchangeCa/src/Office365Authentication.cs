@@ -29,9 +29,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public async Task AuthenticateAsync()
         {
-            var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientIdOAuth)
+            var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
                 .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
-                .WithRedirectUri(AuthenticationConstants.Office365RedirectUri)
+                .WithRedirectUri(AuthenticationConstants.ReplyUri)
                 .Build();
 
             // Registered before the token call so the cache produced by the sign-in is serialized
@@ -58,8 +58,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 
             try
             {
-                var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientIdOAuth)
-                    .WithRedirectUri(AuthenticationConstants.Office365RedirectUri)
+                var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
+                    .WithRedirectUri(AuthenticationConstants.ReplyUri)
                     .Build();
 
                 // Without this hook the new application's cache is empty and GetAccountsAsync

@@ -1,8 +1,8 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Json;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -62,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await CheckAccessTokenValidity(timeline).ConfigureAwait(false);
             var authenticationHeaderValue = new AuthenticationHeaderValue("Bearer", globCredentials.AccessToken);
-            using var client = new System.Net.Http.HttpClient();
+            using var client = new System.Net.Http.HttpClient { BaseAddress = new Uri(AuthenticationConstants.GraphBaseAddress) };
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
             // Asks the service for immutable ids, so an event keeps the same id if it moves

@@ -1,0 +1,109 @@
+using System.Net;
+using System.Net.Sockets;
+using ClientPlugins.Timelines.ExchangeCalendar;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>The Graph stand-in, started in-process on a free port, with the events the tests read.</summary>
+public sealed class GraphFixture : IDisposable
+{
+    private const string Events = """
+        { "timeZone": "W. Europe Standard Time", "value": [
+          { "id": "1", "subject": "Stand-up", "isAllDay": false, "location": { "displayName": "Room 2" }, "categories": [ "Red", "Blue" ],
+            "start": { "dateTime": "2026-12-14T09:00:00" }, "end": { "dateTime": "2026-12-14T09:15:00" } },
+          { "id": "2", "subject": "Review", "isAllDay": false, "location": { "displayName": "" }, "categories": [],
+            "start": { "dateTime": "2026-12-14T22:30:00" }, "end": { "dateTime": "2026-12-14T23:30:00" } },
+          { "id": "3", "subject": "Holiday", "isAllDay": true, "location": { "displayName": "" },
+            "start": { "dateTime": "2026-12-14T00:00:00" }, "end": { "dateTime": "2026-12-15T00:00:00" } },
+          { "id": "4", "subject": "Planning", "isAllDay": false, "location": { "displayName": "Room 1" },
+            "start": { "dateTime": "2026-12-21T10:00:00" }, "end": { "dateTime": "2026-12-21T11:00:00" } } ] }
+        """;
+
+    private readonly GraphStandIn server;
+
+    public GraphFixture()
+    {
+        Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(Directory, "events.json"), Events);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        server = GraphStandIn.Start(Path.Combine(Directory, "events.json"), port);
+        Environment.SetEnvironmentVariable(Example.GraphBaseAddressVariable, $"http://127.0.0.1:{port}/");
+    }
+
+    public string Directory { get; }
+
+    public void Dispose() => server.Dispose();
+}
+
+public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixture>
+{
+    private readonly IServiceProvider host = Example.BuildHost();
+
+    private Timeline Timeline(string accessToken = "saved-token")
+    {
+        var path = Path.Combine(graph.Directory, Guid.NewGuid() + ".json");
+        File.WriteAllText(path, $$"""
+            { "typeName": "ManicTime/ExchangeCalendar", "displayName": "Work", "properties": { {{(accessToken == null ? "" : $"\"accessToken\": \"{accessToken}\",")}}
+              "ValidUntilUtc": "2099-01-01T00:00:00+00:00", "SerializedTokenCache": [] } }
+            """);
+        return Example.LoadTimeline(host, path);
+    }
+
+    [Fact]
+    public void PluginRegistersTimelineSourceLoaderFetcherAndWizard()
+    {
+        var sources = host.GetRequiredService<SourceTypeRegistry>();
+        const string name = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+        Assert.IsType<ExchangeCalendarTimeline>(host.GetRequiredService<TimelineTypeRegistry>().TimelineFactories[name]());
+        Assert.Contains(sources.SourceTypes, s => s.Name == ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+        Assert.IsType<ExchangeCalendarDayViewLoader>(sources.DayViewLoaders[name]);
+        Assert.IsType<ExchangeCalendarActivityFetcher>(sources.ActivityFetchers[name]);
+        Assert.Equal("AddExchangeCalendarSourceTimelineViewModel", sources.AddTimelineViewModelFactories[name]().GetType().Name);
+    }
+
+    [Fact]
+    public void DayViewShowsTheMeetingsOfTheRange()
+    {
+        var (activities, error) = Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15));
+        Assert.Null(error);
+        Assert.Equal(["Stand-up", "Review", "Holiday"], activities.Select(a => a.DisplayName));
+        Assert.Empty(Example.DayView(host, Timeline(), new DateTime(2026, 12, 16), new DateTime(2026, 12, 17)).Activities);
+    }
+
+    [Fact]
+    public void FetchGivesTimedMeetingsUnlessAWeekStartIsSet()
+    {
+        Assert.Equal(["Stand-up", "Review"], Example.Fetch(host, Timeline(), 20261214, 20261214).Select(a => a.DisplayName));
+        // The week start (Monday, as 2026-12-14 is) lets only all-day items through.
+        host.GetRequiredService<GlobalAppSettings>().WeekStarts = DayOfWeek.Monday;
+        Assert.Equal(["Holiday"], Example.Fetch(host, Timeline(), 20261214, 20261214).Select(a => a.DisplayName));
+    }
+
+    [Fact]
+    public void ImportNamesClipsAndGroupsInTheMailboxTimeZone()
+    {
+        var activities = Example.Import(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15));
+        Assert.Equal(["Stand-up in Room 2 [Red, Blue]", "Review", "Holiday"], activities.Select(a => a.DisplayName));
+        Assert.All(activities, a => Assert.Equal("Exchange Calendar", a.Group.DisplayName));
+        // 09:00 UTC is 10:00 in the mailbox's zone (UTC+1 in December).
+        Assert.Equal(new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.FromHours(1)), activities[0].StartTime);
+        // 23:30 to 00:30 local is clipped at the end of the range.
+        Assert.Equal(new DateTimeOffset(2026, 12, 15, 0, 0, 0, TimeSpan.FromHours(1)), activities[1].EndTime);
+        // The all-day event covers the range, inactive, and only on its own day.
+        Assert.False(activities[2].IsActive);
+        Assert.DoesNotContain(Example.Import(host, Timeline(), new DateTime(2026, 12, 13), new DateTime(2026, 12, 14)), a => a.DisplayName == "Holiday");
+    }
+
+    [Fact]
+    public void ImportWithoutLegacySettingsOrTokenThrows()
+    {
+        var error = Assert.Throws<Exception>(() => Example.Import(host, Timeline(accessToken: null), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)));
+        Assert.Contains("unable to retrieve calendar environment", error.Message);
+    }
+}
