@@ -1,5 +1,5 @@
 // The host's part, played by a console program: it loads each part's configurator and plugins, then
-// answers one command.
+// answers one command (or, for `document` with no window given, one window a line of standard input).
 using System.Globalization;
 using System.Reflection;
 using ClientPlugins.Timelines.ExchangeCalendar;
@@ -19,7 +19,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 
-return Example.Run(args, Console.Out);
+return Example.Run(args, Console.In, Console.Out);
 
 public static class Example
 {
@@ -28,14 +28,21 @@ public static class Example
     [
         typeof(ExchangeCalendarPlugin).Assembly,
         typeof(Plugins.AutoCAD.AutoCADRetriever).Assembly,
+        typeof(Plugins.CustomTitle.CustomTitleRetreiver).Assembly,
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
     ];
 
     /// <summary>Environment variable with the Graph base address (the stand-in's, on this machine).</summary>
     public const string GraphBaseAddressVariable = "GRAPH_BASE_ADDRESS";
 
-    public static IServiceProvider BuildHost()
+    /// <summary>Environment variable with the user's settings folder that the host hands to plug-ins.</summary>
+    public const string SettingsDirVariable = "PLUGIN_SETTINGS_DIR";
+
+    public static IServiceProvider BuildHost(string settingsDir = null)
     {
+        settingsDir ??= Environment.GetEnvironmentVariable(SettingsDirVariable)
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClientPlugins", "Settings");
+        Directory.CreateDirectory(settingsDir);
         var services = new ServiceCollection();
         var timelineTypes = new TimelineTypeRegistry();
         services.AddSingleton<ITimelineTypeRegistry>(timelineTypes);
@@ -50,11 +57,11 @@ public static class Example
         services.AddSingleton<IPE, PE>();
 
         foreach (var type in Types(t => typeof(IServiceConfigurator).IsAssignableFrom(t)))
-            ((IServiceConfigurator)CreateWith(type, p => ContextFor(type))).ConfigureServices(services);
+            ((IServiceConfigurator)CreateWith(type, p => ContextFor(type, settingsDir))).ConfigureServices(services);
 
         var provider = services.BuildServiceProvider();
         foreach (var type in Types(t => t.GetCustomAttribute<PluginAttribute>() != null))
-            CreateWith(type, p => ResolveForPlugin(provider, type, p.ParameterType));
+            CreateWith(type, p => ResolveForPlugin(provider, ContextFor(type, settingsDir), p.ParameterType));
 
         AuthenticationConstants.GraphBaseAddress = Environment.GetEnvironmentVariable(GraphBaseAddressVariable) ?? AuthenticationConstants.GraphBaseAddress;
         return provider;
@@ -83,18 +90,18 @@ public static class Example
         return constructor.Invoke(constructor.GetParameters().Select(resolve).ToArray());
     }
 
-    /// <summary>The part's name, and its folder in the output as its content folder.</summary>
-    private static PluginContext ContextFor(Type type)
+    /// <summary>The part's name, its folder in the output as its content folder, and the settings folder.</summary>
+    private static PluginContext ContextFor(Type type, string settingsDir)
     {
         var name = type.Assembly.GetName().Name;
-        return new PluginContext(name, Path.Combine(AppContext.BaseDirectory, name));
+        return new PluginContext(name, Path.Combine(AppContext.BaseDirectory, name), settingsDir);
     }
 
     /// <summary>A plugin's constructor parameter: its context, a Func that resolves T when called, or a service.</summary>
-    private static object ResolveForPlugin(IServiceProvider provider, Type plugin, Type parameterType)
+    private static object ResolveForPlugin(IServiceProvider provider, PluginContext context, Type parameterType)
     {
         if (parameterType == typeof(PluginContext))
-            return ContextFor(plugin);
+            return context;
         if (parameterType.IsGenericType && parameterType.GetGenericTypeDefinition() == typeof(Func<>))
             return typeof(Example).GetMethod(nameof(Resolver), BindingFlags.NonPublic | BindingFlags.Static)!
                 .MakeGenericMethod(parameterType.GetGenericArguments()[0]).Invoke(null, [provider]);
@@ -165,11 +172,11 @@ public static class Example
             provider.GetRequiredService<Office365CalendarService>(), password => password, provider.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift());
     }
 
-    public static int Run(string[] args, TextWriter output)
+    public static int Run(string[] args, TextReader input, TextWriter output)
     {
         if (args.Length == 0)
         {
-            output.WriteLine("commands: plugins | document <process name> <window title> [process id] | dayview|import <timeline.json> <from> <to> | fetch <timeline.json> <yyyyMMdd> <yyyyMMdd>");
+            output.WriteLine("commands: plugins | document <process name> <window title> [process id] | document (windows from standard input) | dayview|import <timeline.json> <from> <to> | fetch <timeline.json> <yyyyMMdd> <yyyyMMdd>");
             return 2;
         }
 
@@ -181,9 +188,13 @@ public static class Example
                 case "plugins":
                     Plugins(provider, output);
                     return 0;
+                case "document" when args.Length > 2:
+                    output.WriteLine(DescribeDocument(provider, args[1..]));
+                    return 0;
                 case "document":
-                    var document = Document(provider, new ApplicationInfo { ProcessName = args[1], WindowTitle = args[2], ProcessId = args.Length > 3 ? int.Parse(args[3]) : null });
-                    output.WriteLine(document == null ? "no document" : $"group: {document.DocumentGroupName} | name: {document.DocumentName} | type: {document.DocumentType}");
+                    // One window a line: process name, window title and process id, separated by tabs.
+                    while (input.ReadLine() is { } line)
+                        output.WriteLine(DescribeDocument(provider, line.Split('\t')));
                     return 0;
                 case "dayview":
                     var (activities, error) = DayView(provider, LoadTimeline(provider, args[1]), DateTime.Parse(args[2], CultureInfo.InvariantCulture), DateTime.Parse(args[3], CultureInfo.InvariantCulture));
@@ -206,6 +217,19 @@ public static class Example
         {
             output.WriteLine($"error: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message}");
             return 1;
+        }
+    }
+
+    private static string DescribeDocument(IServiceProvider provider, string[] window)
+    {
+        try
+        {
+            var document = Document(provider, new ApplicationInfo { ProcessName = window[0], WindowTitle = window[1], ProcessId = window.Length > 2 ? int.Parse(window[2]) : null });
+            return document == null ? "no document" : $"group: {document.DocumentGroupName} | name: {document.DocumentName} | type: {document.DocumentType}";
+        }
+        catch (Exception e)
+        {
+            return $"error: {e.GetType().Name}: {e.Message}";
         }
     }
 

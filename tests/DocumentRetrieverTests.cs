@@ -4,7 +4,7 @@ using Xunit;
 
 public class DocumentRetrieverTests
 {
-    private readonly IServiceProvider host = Example.BuildHost();
+    private readonly IServiceProvider host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
 
     [Fact]
     public void ConfiguratorsRegisterBothComRetrievers()

@@ -43,7 +43,7 @@ public sealed class GraphFixture : IDisposable
 
 public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixture>
 {
-    private readonly IServiceProvider host = Example.BuildHost();
+    private readonly IServiceProvider host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
 
     private Timeline Timeline(string accessToken = "saved-token")
     {

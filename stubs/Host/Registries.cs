@@ -93,11 +93,13 @@ namespace Finkit.ManicTime.Shared.Plugins
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
-    /// <summary>What the host hands a part: its name and its content folder.</summary>
-    public class PluginContext(string spec, string contentDir)
+    /// <summary>What the host hands a part: its name, its content folder and the user's settings folder.</summary>
+    public class PluginContext(string spec, string contentDir, string settingsDir)
     {
         public string Spec { get; } = spec;
 
         public string ContentDir { get; } = contentDir;
+
+        public string SettingsDir { get; } = settingsDir;
     }
 }
