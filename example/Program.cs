@@ -27,6 +27,7 @@ public static class Example
     public static readonly Assembly[] Parts =
     [
         typeof(ExchangeCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(Plugins.AutoCAD.AutoCADRetriever).Assembly,
         typeof(Plugins.CustomTitle.CustomTitleRetreiver).Assembly,
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,

@@ -1,4 +1,5 @@
 using ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -26,6 +27,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
+            // Transient, so each add-timeline wizard gets a fresh view model.
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

@@ -16,6 +16,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         }
 
         /// <summary>
+        /// The key the timeline's Google sign-in is stored under.
+        /// </summary>
+        public string TimelineKey
+        {
+            get => GetPropertyValueOrDefault<string>(nameof(TimelineKey));
+            set => Properties[nameof(TimelineKey)] = value;
+        }
+
+        /// <summary>
         /// Holds the identifiers of the calendars chosen for this timeline.
         /// </summary>
         public string[] CalendarsToShow

@@ -236,9 +236,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // stays open with no message.
                 if (_credentials == null) return false;
                 googleCalendarTimeline = (GoogleCalendarTimeline)_timelineFactory
-                    .Create("GoogleCalendarTimeline", "googlecalendar_timeline_type_name");
+                    .Create(GoogleCalendarPlugin.TimelineTypeName, "googlecalendar_timeline_type_name");
                 googleCalendarTimeline.TimelineKey = CALENDAR_SERVICE_TAG;
-                googleCalendarTimeline.SourceTypeName = "GoogleCalendarTimeline";
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 googleCalendarTimeline.SourceAddress = "";
             }
             else googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
