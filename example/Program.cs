@@ -28,6 +28,7 @@ public static class Example
     [
         typeof(ExchangeCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(Plugins.AutoCAD.AutoCADRetriever).Assembly,
         typeof(Plugins.CustomTitle.CustomTitleRetreiver).Assembly,
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,

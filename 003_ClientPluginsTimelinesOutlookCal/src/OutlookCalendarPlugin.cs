@@ -1,8 +1,15 @@
+using System;
 using System.Text.Json.Serialization;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -18,5 +25,23 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         public const string SourceTypeName = "ManicTime/OutlookCalendar";
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
+        public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, OutlookCalendarDayViewLoader loader, Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel, OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(NAME_PREFIX)).WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimelineFactory<OutlookCalendarTimeline>(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, "Outlook Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NAME_PREFIX)).WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
@@ -11,6 +12,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // resolution for the container's lifetime.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            // Transient, so each add-timeline wizard gets a fresh view model.
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

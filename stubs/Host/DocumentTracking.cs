@@ -106,7 +106,7 @@ namespace Finkit.ManicTime.Shared.Logging
     {
         public static void WriteError(Exception exception)
         {
-            Console.Error.WriteLine($"error: {exception.Message}");
+            Console.Error.WriteLine($"[log] {exception.GetType().Name}: {exception.Message}");
         }
     }
 }

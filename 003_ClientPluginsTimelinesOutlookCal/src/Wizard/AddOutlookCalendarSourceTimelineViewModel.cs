@@ -206,8 +206,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             OutlookCalendarTimeline editedTimeline;
             if (this.State.EditedTimeline == null)
             {
-                editedTimeline = (OutlookCalendarTimeline)this.timelineFactory.Create(TimelineSourceType.OutlookCalendar, TimelineSourceType.OutlookCalendar);
-                editedTimeline.SourceTypeName = TimelineSourceType.OutlookCalendar;
+                editedTimeline = (OutlookCalendarTimeline)this.timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                editedTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else
             {
