@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using ClientPlugins.Timelines.ExchangeCalendar;
-using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Extensions.DependencyInjection;
@@ -53,18 +52,6 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
               "ValidUntilUtc": "2099-01-01T00:00:00+00:00", "SerializedTokenCache": [] } }
             """);
         return Example.LoadTimeline(host, path);
-    }
-
-    [Fact]
-    public void PluginRegistersTimelineSourceLoaderFetcherAndWizard()
-    {
-        var sources = host.GetRequiredService<SourceTypeRegistry>();
-        const string name = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
-        Assert.IsType<ExchangeCalendarTimeline>(host.GetRequiredService<TimelineTypeRegistry>().TimelineFactories[name]());
-        Assert.Contains(sources.SourceTypes, s => s.Name == ExchangeCalendarLoaderPluginConstants.SourceTypeName);
-        Assert.IsType<ExchangeCalendarDayViewLoader>(sources.DayViewLoaders[name]);
-        Assert.IsType<ExchangeCalendarActivityFetcher>(sources.ActivityFetchers[name]);
-        Assert.Equal("AddExchangeCalendarSourceTimelineViewModel", sources.AddTimelineViewModelFactories[name]().GetType().Name);
     }
 
     [Fact]

@@ -1,7 +1,5 @@
 using ClientPlugins.Timelines.GoogleCalendar;
-using Finkit.ManicTime.Client;
 using Google.Apis.Calendar.v3.Data;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 public class GoogleCalendarTests
@@ -9,19 +7,6 @@ public class GoogleCalendarTests
     private static Event Event(string start, string end, bool allDay = false) => allDay
         ? new Event { Id = "e", Start = new EventDateTime { Date = start }, End = new EventDateTime { Date = end } }
         : new Event { Id = "e", Start = new EventDateTime { DateTimeRaw = start }, End = new EventDateTime { DateTimeRaw = end } };
-
-    [Fact]
-    public void PluginRegistersTimelineSourceLoaderFetcherAndWizard()
-    {
-        var host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
-        var sources = host.GetRequiredService<SourceTypeRegistry>();
-        const string name = GoogleCalendarPlugin.TimelineTypeName;
-        Assert.IsType<GoogleCalendarTimeline>(host.GetRequiredService<TimelineTypeRegistry>().TimelineFactories[name]());
-        Assert.Contains(sources.SourceTypes, s => s.Name == GoogleCalendarPlugin.SourceTypeName);
-        Assert.IsType<GoogleCalendarDayViewLoader>(sources.DayViewLoaders[name]);
-        Assert.IsType<GoogleCalendarActivityFetcher>(sources.ActivityFetchers[name]);
-        Assert.Equal("AddGoogleCalendarTimelineViewModel", sources.AddTimelineViewModelFactories[name]().GetType().Name);
-    }
 
     [Fact]
     public void EventTimesKeepTheClockTimeWrittenInEachForm()

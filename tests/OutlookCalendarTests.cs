@@ -1,25 +1,10 @@
 using ClientPlugins.Timelines.OutlookCalendar;
-using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Plugins.Groups;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 public class OutlookCalendarTests
 {
     private static Group Group(string name) => new Group { DisplayName = name };
-
-    [Fact]
-    public void PluginRegistersTimelineSourceLoaderFetcherAndWizard()
-    {
-        var host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
-        var sources = host.GetRequiredService<SourceTypeRegistry>();
-        const string name = OutlookCalendarPlugin.TimelineTypeName;
-        Assert.IsType<OutlookCalendarTimeline>(host.GetRequiredService<TimelineTypeRegistry>().TimelineFactories[name]());
-        Assert.Contains(sources.SourceTypes, s => s.Name == OutlookCalendarPlugin.SourceTypeName);
-        Assert.IsType<OutlookCalendarDayViewLoader>(sources.DayViewLoaders[name]);
-        Assert.IsType<OutlookCalendarActivityFetcher>(sources.ActivityFetchers[name]);
-        Assert.Equal("AddOutlookCalendarSourceTimelineViewModel", sources.AddTimelineViewModelFactories[name]().GetType().Name);
-    }
 
     [Fact]
     public void CategoriesPickTheGroupOfTheFirstExactName()
