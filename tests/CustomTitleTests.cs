@@ -5,7 +5,7 @@ using Xunit;
 
 public class CustomTitleTests
 {
-    private readonly string settingsDir = Directory.CreateTempSubdirectory().FullName;
+    private readonly string settingsDir = TestHost.NewSettingsDir();
     private readonly string jumpListDir;
     private readonly IServiceProvider host;
 

@@ -4,7 +4,7 @@ using Xunit;
 
 public class DocumentRetrieverTests
 {
-    private readonly IServiceProvider host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
+    private readonly IServiceProvider host = TestHost.Build();
 
     [Fact]
     public void ConfiguratorsRegisterBothComRetrievers()
@@ -27,4 +27,13 @@ public class DocumentRetrieverTests
     {
         Assert.Throws<COMException>(() => Example.Document(host, new ApplicationInfo { ProcessName = processName, WindowTitle = "Drawing1.dwg" }));
     }
+}
+
+/// <summary>The host as example/ builds it, with a settings folder of its own.</summary>
+public static class TestHost
+{
+    /// <summary>A folder inside a new temporary one: the rules watcher watches the settings folder's parent.</summary>
+    public static string NewSettingsDir() => Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings");
+
+    public static IServiceProvider Build() => Example.BuildHost(NewSettingsDir());
 }

@@ -42,7 +42,7 @@ public sealed class GraphFixture : IDisposable
 
 public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixture>
 {
-    private readonly IServiceProvider host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
+    private readonly IServiceProvider host = TestHost.Build();
 
     private Timeline Timeline(string accessToken = "saved-token")
     {

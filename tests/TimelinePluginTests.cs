@@ -16,7 +16,7 @@ public class TimelinePluginTests
     [InlineData(OutlookCalendarPlugin.TimelineTypeName, typeof(OutlookCalendarTimeline), typeof(OutlookCalendarDayViewLoader), typeof(OutlookCalendarActivityFetcher), typeof(AddOutlookCalendarSourceTimelineViewModel))]
     public void PluginRegistersTimelineSourceLoaderFetcherAndWizard(string name, Type timeline, Type loader, Type fetcher, Type wizard)
     {
-        var host = Example.BuildHost(Directory.CreateTempSubdirectory().FullName);
+        var host = TestHost.Build();
         var sources = host.GetRequiredService<SourceTypeRegistry>();
         Assert.IsType(timeline, host.GetRequiredService<TimelineTypeRegistry>().TimelineFactories[name]());
         Assert.Contains(sources.SourceTypes, s => s.Name == name);
