@@ -190,7 +190,7 @@ public static class Example
                 case "plugins":
                     Plugins(provider, output);
                     return 0;
-                case "document" when args.Length > 2:
+                case "document" when args.Length > 1:
                     output.WriteLine(DescribeDocument(provider, args[1..]));
                     return 0;
                 case "document":
