@@ -151,14 +151,14 @@ public static class Example
     public static (Activity[] Activities, Exception Error) DayView(IServiceProvider provider, Timeline timeline, DateTime from, DateTime to)
     {
         var loader = provider.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.TypeName];
-        (Activity[], Exception) answer = (null, new TimeoutException("the loader did not call back"));
+        (Activity[], Exception) answer = ([], new TimeoutException("the loader did not call back"));
         using var done = new ManualResetEventSlim();
         loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to, (results, error) =>
         {
             answer = (results.GetValueOrDefault(timeline)?.Activities ?? [], error);
             done.Set();
         });
-        done.Wait(TimeSpan.FromSeconds(60));
+        done.Wait(TimeSpan.FromSeconds(30));
         return answer;
     }
 
