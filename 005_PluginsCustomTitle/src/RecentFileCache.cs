@@ -29,10 +29,9 @@ namespace Plugins.CustomTitle
             return null;
         }
 
+        /// <summary>Called for the window just asked about in GetOrClearFromCache.</summary>
         public void Cache(ApplicationInfo application, DocumentInfo info)
         {
-            if (!IsSameWindow(application))
-                jumpListFileRetries = 0;
             window = application;
             document = info;
         }

@@ -16,7 +16,6 @@ namespace JumpList.Automatic
 
         public AutomaticDestination(string sourceFile)
         {
-            SourceFile = sourceFile;
             byte[] destList;
             using (var root = RootStorage.OpenRead(sourceFile))
             using (var stream = root.OpenStream("DestList"))
@@ -27,8 +26,6 @@ namespace JumpList.Automatic
 
             DestListEntries = ReadEntries(destList);
         }
-
-        public string SourceFile { get; }
 
         public List<DestListEntry> DestListEntries { get; }
 
