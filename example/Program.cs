@@ -37,6 +37,9 @@ public static class Example
     /// <summary>Environment variable with the Graph base address (the stand-in's, on this machine).</summary>
     public const string GraphBaseAddressVariable = "GRAPH_BASE_ADDRESS";
 
+    /// <summary>Environment variable with the Exchange Web Services address (the stand-in's, on this machine).</summary>
+    public const string EwsAddressVariable = "EWS_ADDRESS";
+
     /// <summary>Environment variable with the user's settings folder that the host hands to plug-ins.</summary>
     public const string SettingsDirVariable = "PLUGIN_SETTINGS_DIR";
 
@@ -66,6 +69,7 @@ public static class Example
             CreateWith(type, p => ResolveForPlugin(provider, ContextFor(type, settingsDir), p.ParameterType));
 
         AuthenticationConstants.GraphBaseAddress = Environment.GetEnvironmentVariable(GraphBaseAddressVariable) ?? AuthenticationConstants.GraphBaseAddress;
+        AuthenticationConstants.EwsAddress = Environment.GetEnvironmentVariable(EwsAddressVariable) ?? AuthenticationConstants.EwsAddress;
         return provider;
     }
 
@@ -132,8 +136,8 @@ public static class Example
 
     /// <summary>
     /// A timeline saved as {"typeName": ..., "displayName": ..., "properties": {...}}, created through
-    /// the factory registered for its type. An Exchange timeline's saved token is restored (runs begin
-    /// behind sign-in).
+    /// the factory registered for its type; a plain value is stored as itself (a string as a string).
+    /// An Exchange timeline's saved token is restored (runs begin behind sign-in).
     /// </summary>
     public static Timeline LoadTimeline(IServiceProvider provider, string path)
     {
@@ -141,7 +145,7 @@ public static class Example
         var timeline = provider.GetRequiredService<ITimelineFactory>().Create((string)saved["typeName"], (string)saved["typeName"]);
         timeline.DisplayName = (string)saved["displayName"];
         foreach (var property in ((JObject)saved["properties"] ?? new JObject()).Properties())
-            timeline.Properties[property.Name] = property.Value;
+            timeline.Properties[property.Name] = property.Value is JValue value ? value.Value : property.Value;
         if (timeline is ExchangeCalendarTimeline exchange && exchange.AccessToken != null)
             provider.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(exchange);
         return timeline;

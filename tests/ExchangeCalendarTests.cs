@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using ClientPlugins.Timelines.ExchangeCalendar;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,15 +29,21 @@ public sealed class GraphFixture : IDisposable
     {
         Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(Directory, "events.json"), Events);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         server = GraphStandIn.Start(Path.Combine(Directory, "events.json"), port);
         Environment.SetEnvironmentVariable(Example.GraphBaseAddressVariable, $"http://127.0.0.1:{port}/");
     }
 
     public string Directory { get; }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public void Dispose() => server.Dispose();
 }
@@ -92,5 +100,76 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
     {
         var error = Assert.Throws<Exception>(() => Example.Import(host, Timeline(accessToken: null), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)));
         Assert.Contains("unable to retrieve calendar environment", error.Message);
+    }
+}
+
+/// <summary>The EWS stand-in, started in-process on a free port, its certificate trusted while the tests run.</summary>
+public sealed class EwsFixture : IDisposable
+{
+    private const string Items = """
+        { "user": "me@example.com", "password": "secret", "items": [
+          { "id": "1", "subject": "Budget", "location": "Room 4", "categories": [ "Finance", "Q4" ], "start": "2026-12-14T08:30:00Z", "end": "2026-12-14T09:30:00Z" },
+          { "id": "2", "subject": "Migration", "start": "2026-12-14T22:00:00Z", "end": "2026-12-15T02:00:00Z" },
+          { "id": "3", "subject": "Offsite", "isAllDay": true, "start": "2026-12-15T00:00:00Z", "end": "2026-12-16T00:00:00Z" } ] }
+        """;
+
+    private readonly EwsStandIn server;
+    private readonly X509Certificate2 certificate;
+
+    public EwsFixture()
+    {
+        Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(Directory, "items.json"), Items);
+        var port = GraphFixture.FreePort();
+        server = EwsStandIn.Start(Path.Combine(Directory, "items.json"), port, Path.Combine(Directory, "cert.pem"));
+        certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Directory, "cert.pem")));
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(certificate);
+        Environment.SetEnvironmentVariable(Example.EwsAddressVariable, $"https://127.0.0.1:{port}/EWS/Exchange.asmx");
+    }
+
+    public string Directory { get; }
+
+    public void Dispose()
+    {
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Remove(certificate);
+        server.Dispose();
+    }
+}
+
+public class ExchangeLegacyTests(EwsFixture ews) : IClassFixture<EwsFixture>
+{
+    private readonly IServiceProvider host = TestHost.Build();
+
+    private Activity[] Import(DateTime from, DateTime to)
+    {
+        var path = Path.Combine(ews.Directory, Guid.NewGuid() + ".json");
+        File.WriteAllText(path, """
+            { "typeName": "ManicTime/ExchangeCalendar", "displayName": "Legacy", "properties": { "Url": "secret", "DecryptedEmailAddress": "me@example.com" } }
+            """);
+        return Example.Import(host, Example.LoadTimeline(host, path), from, to);
+    }
+
+    [Fact]
+    public void LegacyImportNamesClipsAndKeepsAllDayItemsOnTheirOwnDay()
+    {
+        var first = Import(new DateTime(2026, 12, 14), new DateTime(2026, 12, 15));
+        Assert.Equal(["Budget in Room 4 [Finance, Q4]", "Migration"], first.Select(a => a.DisplayName));
+        Assert.All(first, a => Assert.Equal("Exchange Calendar", a.Group.DisplayName));
+        Assert.Equal(new DateTimeOffset(new DateTime(2026, 12, 15)), first[1].EndTime);
+
+        var second = Import(new DateTime(2026, 12, 15), new DateTime(2026, 12, 16));
+        var migration = second.Single(a => a.DisplayName == "Migration");
+        Assert.Equal(new DateTimeOffset(new DateTime(2026, 12, 15)), migration.StartTime);
+        Assert.Equal(new DateTimeOffset(new DateTime(2026, 12, 15, 2, 0, 0, DateTimeKind.Utc)), migration.EndTime);
+        var offsite = second.Single(a => a.DisplayName == "Offsite");
+        Assert.False(offsite.IsActive);
+        Assert.Equal(new DateTimeOffset(new DateTime(2026, 12, 16)), offsite.EndTime);
+
+        // A range the server has no items for.
+        Assert.Empty(Import(new DateTime(2026, 12, 17), new DateTime(2026, 12, 18)));
     }
 }

@@ -24,5 +24,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// Base address of Microsoft Graph; a setting, so a run can point it at another server.
         /// </summary>
         public static string GraphBaseAddress = "https://graph.microsoft.com/";
+
+        /// <summary>
+        /// Address of the Exchange Web Services endpoint that the legacy path calls; a setting, so a run can point it at another server.
+        /// </summary>
+        public static string EwsAddress = "https://mail.example/EWS/Exchange.asmx";
   }
 }

@@ -14,7 +14,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         /// </summary>
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var httpsAddress = new Uri("https://mail.example/EWS/Exchange.asmx");
+            var httpsAddress = new Uri(AuthenticationConstants.EwsAddress);
             var binding = new BasicHttpBinding {Security = {Mode = BasicHttpSecurityMode.Transport, Transport = {ClientCredentialType = HttpClientCredentialType.Basic}}};
 
             var endpointAddress = new EndpointAddress(httpsAddress);
