@@ -48,8 +48,6 @@ public sealed class EwsStandIn : IDisposable
     public static EwsStandIn Start(string itemsFile, int port, string certificateFile)
     {
         var certificate = CreateCertificate();
-        File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
-
         var server = new EwsStandIn(itemsFile);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -57,6 +55,8 @@ public sealed class EwsStandIn : IDisposable
         server.app = builder.Build();
         server.app.Run(server.Answer);
         server.app.StartAsync().GetAwaiter().GetResult();
+        // Written once the port is bound, so a failed start leaves a running server's certificate alone.
+        File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
         return server;
     }
 
