@@ -82,12 +82,7 @@ public sealed class EwsStandIn : IDisposable
         }
 
         var request = await XDocument.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted);
-        var view = request.Descendants().FirstOrDefault(e => e.Name.LocalName == "CalendarView");
-        if (view == null)
-        {
-            context.Response.StatusCode = 400;
-            return;
-        }
+        var view = request.Descendants().First(e => e.Name.LocalName == "CalendarView");
 
         // A time without a zone is taken as UTC, as the items' times are.
         var from = Utc(view.Attribute("StartDate")!.Value);
@@ -107,19 +102,8 @@ public sealed class EwsStandIn : IDisposable
         await context.Response.WriteAsync(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", Soap), new XElement(Soap + "Body", body)).ToString(SaveOptions.DisableFormatting));
     }
 
-    private static bool SignedIn(string authorization, JObject file)
-    {
-        if (authorization == null || !authorization.StartsWith("Basic "))
-            return false;
-        try
-        {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(authorization["Basic ".Length..])) == $"{file["user"]}:{file["password"]}";
-        }
-        catch (FormatException)
-        {
-            return false;
-        }
-    }
+    private static bool SignedIn(string authorization, JObject file) =>
+        authorization == $"Basic {Convert.ToBase64String(Encoding.UTF8.GetBytes($"{file["user"]}:{file["password"]}"))}";
 
     private static XElement CalendarItem(JToken item)
     {
