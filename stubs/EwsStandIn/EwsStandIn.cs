@@ -88,14 +88,14 @@ public sealed class EwsStandIn : IDisposable
         var from = Utc(view.Attribute("StartDate")!.Value);
         var to = Utc(view.Attribute("EndDate")!.Value);
         var most = view.Attribute("MaxEntriesReturned") is { } max ? (int)max : int.MaxValue;
-        var items = file["items"]!.Where(i => Utc((string)i["start"]!) < to && Utc((string)i["end"]!) > from).Take(most).ToList();
+        var items = file["items"]!.Where(i => Utc((string)i["start"]!) < to && Utc((string)i["end"]!) > from).Take(most);
 
         var body = new XElement(Messages + "FindItemResponse",
             new XAttribute(XNamespace.Xmlns + "m", Messages), new XAttribute(XNamespace.Xmlns + "t", Types),
             new XElement(Messages + "ResponseMessages",
                 new XElement(Messages + "FindItemResponseMessage", new XAttribute("ResponseClass", "Success"),
                     new XElement(Messages + "ResponseCode", "NoError"),
-                    new XElement(Messages + "RootFolder", new XAttribute("TotalItemsInView", items.Count), new XAttribute("IncludesLastItemInRange", true),
+                    new XElement(Messages + "RootFolder",
                         // An empty range gives an Items element with no items in it.
                         new XElement(Types + "Items", items.Select(CalendarItem))))));
         context.Response.ContentType = "text/xml; charset=utf-8";
