@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -69,6 +70,27 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
         Assert.Null(error);
         Assert.Equal(["Stand-up", "Review", "Holiday"], activities.Select(a => a.DisplayName));
         Assert.Empty(Example.DayView(host, Timeline(), new DateTime(2026, 12, 16), new DateTime(2026, 12, 17)).Activities);
+
+        // A culture with another calendar and time separator reads the saved token and asks for the same range.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            Assert.Equal(["Stand-up", "Review", "Holiday"], Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Activities.Select(a => a.DisplayName));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void DayViewReportsAFailedServiceCall()
+    {
+        var (activities, error) = Example.DayView(host, Timeline(accessToken: ""), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15));
+        Assert.Empty(activities);
+        Assert.NotNull(error);
+        Assert.IsNotType<TimeoutException>(error);
     }
 
     [Fact]

@@ -56,7 +56,17 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             if (timeline != null)
             {
                 var task = Task.Run(() => _office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime));
-                task.Wait();
+                try
+                {
+                    task.Wait();
+                }
+                catch (Exception e)
+                {
+                    // A failed service call is reported to every timeline with a null result and
+                    // the exception.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+                    return;
+                }
                 var items = task.Result;
 
                 if (items != null && items.Length >= 1)

@@ -55,10 +55,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public void SetGlobalCredentialsFromTimelineOptions(ExchangeCalendarTimeline timeline)
         {
-            // A malformed saved date is treated as MinValue rather than failing the restore.
+            // The saved date is ISO 8601, read in the invariant culture; a malformed one is treated
+            // as MinValue rather than failing the restore.
             try
             {
-                ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc);
+                ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (FormatException)
             {

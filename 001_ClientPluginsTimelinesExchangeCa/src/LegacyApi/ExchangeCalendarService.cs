@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             var binding = new BasicHttpBinding {Security = {Mode = BasicHttpSecurityMode.Transport, Transport = {ClientCredentialType = HttpClientCredentialType.Basic}}};
 
             var endpointAddress = new EndpointAddress(httpsAddress);
-            var serviceClient = new ExchangeServicePortTypeClient(binding, endpointAddress);
+            using var serviceClient = new ExchangeServicePortTypeClient(binding, endpointAddress);
 
             serviceClient.ClientCredentials.UserName.UserName = username;
             serviceClient.ClientCredentials.UserName.Password = password;
