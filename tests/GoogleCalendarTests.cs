@@ -9,7 +9,7 @@ public class GoogleCalendarTests
         : new Event { Id = "e", Start = new EventDateTime { DateTimeRaw = start }, End = new EventDateTime { DateTimeRaw = end } };
 
     [Fact]
-    public void EventTimesKeepTheClockTimeWrittenInEachForm()
+    public void EventTimesAreTheClockTimesOfTheEventZoneInEachForm()
     {
         var allDay = CalendarEvent.FromGoogleEvent(Event("2026-12-14", "2026-12-15", allDay: true), "Europe/Berlin");
         Assert.True(allDay.IsAllDay);
@@ -18,7 +18,8 @@ public class GoogleCalendarTests
 
         var timed = CalendarEvent.FromGoogleEvent(Event("2026-12-14T09:00:00+01:00", "2026-12-14T10:30:00.000Z"), "Europe/Berlin");
         Assert.False(timed.IsAllDay);
-        Assert.Equal((new DateTime(2026, 12, 14, 9, 0, 0), new DateTime(2026, 12, 14, 10, 30, 0)), (timed.StartTime, timed.EndTime));
+        // 10:30 UTC is 11:30 in Berlin.
+        Assert.Equal((new DateTime(2026, 12, 14, 9, 0, 0), new DateTime(2026, 12, 14, 11, 30, 0)), (timed.StartTime, timed.EndTime));
     }
 
     [Fact]

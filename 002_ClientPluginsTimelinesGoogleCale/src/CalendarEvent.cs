@@ -26,16 +26,20 @@ public class CalendarEvent
             ? DateTimeOffset.ParseExact(googleEvent.Start.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
             : ParseEventDate(googleEvent.Start.DateTimeRaw);
 
-        // Keeps the parsed clock time and only swaps in the zone's offset, so StartTime shows the
-        // time as written in the event.
-        var dateTimeOffset = new DateTimeOffset(startTimeWithOffset.Ticks, eventTimeZone.GetUtcOffset(startTimeWithOffset));
+        // A timed start is converted into the event's zone, so StartTime shows the event's clock
+        // time whatever offset the raw value was written in; an all-day date keeps its day.
+        var dateTimeOffset = isAllDay
+            ? new DateTimeOffset(startTimeWithOffset.Ticks, eventTimeZone.GetUtcOffset(startTimeWithOffset))
+            : TimeZoneInfo.ConvertTime(startTimeWithOffset, eventTimeZone);
 
         var endTimeWithOffset = isAllDay
             ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).AddDays(-1)
             : ParseEventDate(googleEvent.End.DateTimeRaw);
 
-        // Only the DateTime part is kept, so which offset is attached does not change EndTime.
-        var endOffset = new DateTimeOffset(endTimeWithOffset.Ticks, eventTimeZone.GetUtcOffset(startTimeWithOffset));
+        // The end is converted in the same way, with the zone's offset at the end.
+        var endOffset = isAllDay
+            ? new DateTimeOffset(endTimeWithOffset.Ticks, eventTimeZone.GetUtcOffset(startTimeWithOffset))
+            : TimeZoneInfo.ConvertTime(endTimeWithOffset, eventTimeZone);
 
         return new CalendarEvent
         {

@@ -46,11 +46,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // The day start shift is read for each calendar, so every calendar in a call uses
                 // the current setting.
                 var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-                // All-day events are always kept; other events are kept only when their unshifted
-                // start and end meet these bounds against the shifted start dates of from and to.
+                // All-day events are always kept; other events are kept when their unshifted start
+                // and end overlap the shifted start dates of from and to.
                 return e.CalendarEvents.Where(c => c.IsAllDay ||
-                (DateTimeHelper.FromUnshiftedDateTime(c.StartTime) <= from.AsStartDate(dayStartShift)
-                && (DateTimeHelper.FromUnshiftedDateTime(c.EndTime) >= to.AsStartDate(dayStartShift)))
+                (DateTimeHelper.FromUnshiftedDateTime(c.StartTime) <= to.AsStartDate(dayStartShift)
+                && (DateTimeHelper.FromUnshiftedDateTime(c.EndTime) >= from.AsStartDate(dayStartShift)))
                 ).Select(c =>
                 {
                     var activity = createActivity();

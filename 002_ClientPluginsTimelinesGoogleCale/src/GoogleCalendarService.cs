@@ -45,7 +45,7 @@ public class GoogleCalendarService
     public async Task GetColors(string timelineKey)
     {
         UserCredential credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credential,
             ApplicationName = "ixvara/clientplugins"
@@ -74,8 +74,9 @@ public class GoogleCalendarService
         }
         catch (ArgumentException ea)
         {
-            // Any ArgumentException from authorization surfaces here as this message.
-            throw new Exception("\nThe client ID is invalid");
+            // Any ArgumentException from authorization surfaces here as this message, with the
+            // original as its inner exception.
+            throw new Exception("\nThe client ID is invalid", ea);
         }
     }
 
@@ -89,7 +90,7 @@ public class GoogleCalendarService
             await GetColors(timelineKey);
         }
         var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credential,
             ApplicationName = "ixvara/clientplugins"
@@ -131,7 +132,16 @@ public class GoogleCalendarService
         // Recurring events are expanded into separate instances, so each occurrence in the range
         // carries its own start and end.
         request.SingleEvents = true;
-        return await request.ExecuteAsync();
+        var events = await request.ExecuteAsync();
+        // Later pages are asked for with the token of the page before, and their events appended.
+        while (events.NextPageToken != null)
+        {
+            request.PageToken = events.NextPageToken;
+            var page = await request.ExecuteAsync();
+            events.Items = events.Items.Concat(page.Items).ToList();
+            events.NextPageToken = page.NextPageToken;
+        }
+        return events;
     }
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
@@ -139,7 +149,7 @@ public class GoogleCalendarService
         var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
         // Create the service.
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credential,
             ApplicationName = "ixvara/clientplugins"

@@ -86,6 +86,9 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("singleEvents", RequestParameterType.Query)]
             public bool? SingleEvents { get; set; }
 
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public string PageToken { get; set; }
+
             [RequestParameter("timeMin", RequestParameterType.Query)]
             public string TimeMinRaw => Rfc3339(TimeMin);
 
@@ -102,6 +105,7 @@ namespace Google.Apis.Calendar.v3
                 RequestParameters.Add("singleEvents", new Parameter { Name = "singleEvents", IsRequired = false, ParameterType = "query" });
                 RequestParameters.Add("timeMin", new Parameter { Name = "timeMin", IsRequired = false, ParameterType = "query" });
                 RequestParameters.Add("timeMax", new Parameter { Name = "timeMax", IsRequired = false, ParameterType = "query" });
+                RequestParameters.Add("pageToken", new Parameter { Name = "pageToken", IsRequired = false, ParameterType = "query" });
             }
         }
     }
@@ -155,6 +159,9 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("items")]
         public IList<Event> Items { get; set; }
+
+        [JsonProperty("nextPageToken")]
+        public string NextPageToken { get; set; }
     }
 
     public class Event

@@ -121,7 +121,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                     ? State.EditedTimeline.DisplayName
                     : Translation.Current["googlecalendar_timeline_name"];
-                await UpdateCalendarList();
+                try
+                {
+                    await UpdateCalendarList();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
 
             // Sign-in is offered only for a new timeline; an edited one keeps the key it was
@@ -247,8 +254,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // The refresh interval is fixed at one minute and also overwrites any interval on an
             // edited timeline.
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(1);
-            // CalendarList is null if loading never succeeded, and this line then throws.
-            var calendarList = CalendarList.Where(item => item.IsChecked).ToArray();
+            // CalendarList is null if loading never succeeded, which counts as no calendar checked.
+            var calendarList = (CalendarList ?? new GoogleCalendarListItem[0]).Where(item => item.IsChecked).ToArray();
             // At least one calendar must be checked; otherwise an ArgumentException is shown and
             // the page stays open.
             if (!calendarList.Any())
