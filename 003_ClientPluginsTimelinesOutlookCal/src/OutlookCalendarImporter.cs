@@ -130,10 +130,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					outlookCalendarGroups.SetDefaultGroup(outlookCalendarGroup);
 
 					InvokeMember(formattedCalendarItems, StringResources.Localize(23864), InvokeFlags, StringResources.Localize(23869), false);
-					// Recurring occurrences are expanded, so the Find/FindNext loop below can
-					// return many items for one series.
+					// Recurring occurrences are expanded, so the restricted items walked below can
+					// hold many items for one series.
 					InvokeMember(formattedCalendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-					object foundItems = InvokeMember(formattedCalendarItems, "Find", InvokeFlags, filter);
+					object foundItems = InvokeMember(formattedCalendarItems, "Restrict", InvokeFlags, filter);
 					object currentItem = InvokeMember(foundItems, StringResources.Localize(23809), InvokeFlags, null);
 					// Subject groups are built per calendar and are keyed by the lower-cased
 					// subject. "Meeting" and "meeting" share one group, which keeps the first
@@ -223,9 +223,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						// Each item is released before fetching the next one, so COM references do
 						// not build up over large result sets.
 						Marshal.ReleaseComObject(currentItem);
-						currentItem = InvokeMember(foundItems, "FindNext", InvokeFlags, null);
+						currentItem = InvokeMember(foundItems, "GetNext", InvokeFlags, null);
 					}
 
+					Marshal.ReleaseComObject(foundItems);
 					Marshal.ReleaseComObject(formattedCalendarItems);
 					Marshal.ReleaseComObject(calendarItems);
 				}

@@ -122,7 +122,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             this.globalAppSettings = globalAppSettings;
             Name = Translation.Current[TranslationKeys.AddOutlookCalendarScreenTitle];
             Title = Translation.Current[TranslationKeys.AddOutlookCalendarScreenTitle];
-            UpdateInterval = WizardConstants.DefaultUpdateIntervalMinutes.ToString();
+            UpdateInterval = TimeSpan.FromMinutes(WizardConstants.DefaultUpdateIntervalMinutes).TotalSeconds.ToString();
             HelpTopic = WebTopics.HelpAddOutlookTimeline;
             UseCategories = true;
         }
