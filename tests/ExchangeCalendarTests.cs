@@ -49,6 +49,28 @@ public sealed class GraphFixture : IDisposable
     public void Dispose() => server.Dispose();
 }
 
+/// <summary>Tests that set the machine's local time zone run alone.</summary>
+[CollectionDefinition(nameof(LocalTimeZone), DisableParallelization = true)]
+public class LocalTimeZone
+{
+    public static void In(string zone, Action action)
+    {
+        var saved = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", saved);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+}
+
+[Collection(nameof(LocalTimeZone))]
 public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixture>
 {
     private readonly IServiceProvider host = TestHost.Build();
@@ -70,6 +92,10 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
         Assert.Null(error);
         Assert.Equal(["Stand-up", "Review", "Holiday"], activities.Select(a => a.DisplayName));
         Assert.Empty(Example.DayView(host, Timeline(), new DateTime(2026, 12, 16), new DateTime(2026, 12, 17)).Activities);
+
+        // East of UTC the 09:00 UTC stand-up is at 10:00 local time.
+        LocalTimeZone.In("Europe/Berlin", () => Assert.Equal(new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero),
+            Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Activities[0].StartTime));
 
         // A culture with another calendar and time separator reads the saved token and asks for the same range.
         var culture = CultureInfo.CurrentCulture;
@@ -97,6 +123,8 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
     public void FetchGivesTimedMeetingsUnlessAWeekStartIsSet()
     {
         Assert.Equal(["Stand-up", "Review"], Example.Fetch(host, Timeline(), 20261214, 20261214).Select(a => a.DisplayName));
+        LocalTimeZone.In("Europe/Berlin", () => Assert.Equal(new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero),
+            Example.Fetch(host, Timeline(), 20261214, 20261214)[0].StartTime));
         // The week start (Monday, as 2026-12-14 is) lets only all-day items through.
         host.GetRequiredService<GlobalAppSettings>().WeekStarts = DayOfWeek.Monday;
         Assert.Equal(["Holiday"], Example.Fetch(host, Timeline(), 20261214, 20261214).Select(a => a.DisplayName));

@@ -66,17 +66,21 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         {
             var mappedCalendarItems = items.Select(i =>
             {
+                // Timed events come in UTC and are read in local time; all-day events keep their
+                // dates.
+                var start = i.isAllDay ? i.start.dateTime : i.start.dateTime.ToLocalTime();
+                var end = i.isAllDay ? i.end.dateTime : i.end.dateTime.ToLocalTime();
                 return new
                 {
                     Subject = i.subject,
                     IsAllDay = i.isAllDay,
-                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime),
-                    Start = i.start.dateTime,
-                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.end.dateTime),
-                    End = i.end.dateTime,
-                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
-                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.start.dateTime).Date,
-                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.end.dateTime).Date,
+                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(start),
+                    Start = start,
+                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(end),
+                    End = end,
+                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(start).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
+                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(start).Date,
+                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(end).Date,
                 };
             });
             // Keeps items that overlap the requested range after the start-of-day shift, not

@@ -34,10 +34,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
         {
-            // The Z is written literally and DateTime formatting does not convert, so from and to
-            // must already hold UTC values. The invariant culture keeps the Gregorian year and the
-            // ':' separator whatever the user's culture. At most 100 events are requested.
-            var url = FormattableString.Invariant($"v1.0/me/calendarview?startdatetime={from:yyyy-MM-ddTHH:mm:ss.fffZ}&enddatetime={to:yyyy-MM-ddTHH:mm:ss.fffZ}&$top=100");
+            // The callers' local from and to are converted to UTC, as the literal Z says; the events
+            // come back in UTC. The invariant culture keeps the Gregorian year and the ':' separator
+            // whatever the user's culture. At most 100 events are requested.
+            var url = FormattableString.Invariant($"v1.0/me/calendarview?startdatetime={from.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fffZ}&enddatetime={to.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fffZ}&$top=100");
             var result = await SendAsync(url, timeline).ConfigureAwait(false);
             var jobject = JToken.Parse(result);
             var array = jobject["value"];
