@@ -97,17 +97,13 @@ public class ExchangeCalendarTests(GraphFixture graph) : IClassFixture<GraphFixt
         LocalTimeZone.In("Europe/Berlin", () => Assert.Equal(new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero),
             Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Activities[0].StartTime));
 
-        // A culture with another calendar and time separator reads the saved token and asks for the same range.
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
-        try
+        // A culture with another calendar and time separator reads the saved token and asks for the same range
+        // (set inside the task, so the culture does not outlive it).
+        Assert.Equal(["Stand-up", "Review", "Holiday"], Task.Run(() =>
         {
-            Assert.Equal(["Stand-up", "Review", "Holiday"], Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Activities.Select(a => a.DisplayName));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            return Example.DayView(host, Timeline(), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Activities.Select(a => a.DisplayName);
+        }).Result);
     }
 
     [Fact]

@@ -66,21 +66,17 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         {
             var mappedCalendarItems = items.Select(i =>
             {
-                // Timed events come in UTC and are read in local time; all-day events keep their
-                // dates.
-                var start = i.isAllDay ? i.start.dateTime : i.start.dateTime.ToLocalTime();
-                var end = i.isAllDay ? i.end.dateTime : i.end.dateTime.ToLocalTime();
                 return new
                 {
                     Subject = i.subject,
                     IsAllDay = i.isAllDay,
-                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(start),
-                    Start = start,
-                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(end),
-                    End = end,
-                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(start).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
-                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(start).Date,
-                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(end).Date,
+                    MappedDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.LocalStart),
+                    Start = i.LocalStart,
+                    MappedEndDateTime = _globalAppSettings.DayStartBeforeMidnight.Apply(i.LocalEnd),
+                    End = i.LocalEnd,
+                    MappedWeekDay = (int)_globalAppSettings.DayStartBeforeMidnight.Apply(i.LocalStart).DayOfWeek - (int)(_globalAppSettings.WeekStarts ?? GlobalAppSettings.DefaultWeekStarts),
+                    MappedDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.LocalStart).Date,
+                    MappedEndDateTimeDate = _globalAppSettings.DayStartBeforeMidnight.Apply(i.LocalEnd).Date,
                 };
             });
             // Keeps items that overlap the requested range after the start-of-day shift, not

@@ -77,10 +77,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                         var activity = _timelineEntityFactory.Create<Activity>(timeline);
                         activity.DisplayName = item.subject ?? string.Empty;
 
-                        // Timed events come in UTC and are shown in local time; all-day events keep
-                        // their dates.
-                        var startTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.isAllDay ? item.start.dateTime : item.start.dateTime.ToLocalTime());
-                        var endTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.isAllDay ? item.end.dateTime : item.end.dateTime.ToLocalTime());
+                        var startTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.LocalStart);
+                        var endTime = _globalAppSettings.DayStartBeforeMidnight.Apply(item.LocalEnd);
 
                         // Overlap is tested on the shifted times, inclusive at both ends, so an
                         // item touching either boundary is kept.

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 /// <summary>
-/// One event of the Graph calendar view, in Graph's JSON shape; times are wall-clock times.
+/// One event of the Graph calendar view, in Graph's JSON shape; timed events come in UTC, all-day
+/// events as their dates at midnight.
 /// </summary>
 public class Office365CalendarItem
 {
@@ -14,6 +15,12 @@ public class Office365CalendarItem
     public Office365DateTime end { get; set; }
     public Office365Location location { get; set; }
     public List<string> categories { get; set; }
+
+    /// <summary>The start in local time; an all-day event keeps its date.</summary>
+    public DateTime LocalStart => isAllDay ? start.dateTime : start.dateTime.ToLocalTime();
+
+    /// <summary>The end in local time; an all-day event keeps its date.</summary>
+    public DateTime LocalEnd => isAllDay ? end.dateTime : end.dateTime.ToLocalTime();
 }
 
 public class Office365DateTime
