@@ -25,27 +25,27 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public ExchangeCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, ExchangeCalendarDayViewLoader loader, Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel, ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
         {
             // Multiple instances are allowed, so the user can add several calendar timelines.
-            var TimelineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name")).WithAllowMultipleInstances(true);
+            var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(LocalTimelineGenericName)).WithAllowMultipleInstances(true);
 
             // The key string must match across every registration below so the timeline, its
             // entity factory, loader, wizard and fetcher resolve to one another.
-            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar", () => new ExchangeCalendarTimeline(TimelineType, "ManicTime/ExchangeCalendar", "Exchange Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "Exchange Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
-            timelineTypeRegistry.RegisterTimeline(TimelineType);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
 
             // Entities stored on this timeline are single-group activities, matching the one group
             // the importer creates.
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
 
-            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
 
             // Name and description are looked up through the translator each time they are shown,
             // not at registration.
-            sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), tips: 4).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("images/icons/ExchangeCalendar_32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description")));
+            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation(LocalTimelineGenericName), tips: 4).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("images/icons/ExchangeCalendar_32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description")));
 
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
 
-            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
         }
     }
 }

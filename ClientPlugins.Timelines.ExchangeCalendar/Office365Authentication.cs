@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var authResult = await app
                 .AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync().ConfigureAwait(true);
-            _globalCredentials.SetGlobalCredentials(authResult, _serializedMsalV3, "MsalV3");
+            _globalCredentials.SetGlobalCredentials(authResult, _serializedMsalV3, CacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -73,7 +73,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var authResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                     .ExecuteAsync().ConfigureAwait(true);
 
-                this._globalCredentials.SetGlobalCredentials(authResult, this._serializedMsalV3, "MsalV3");
+                this._globalCredentials.SetGlobalCredentials(authResult, this._serializedMsalV3, CacheFormat);
             }
             catch (Exception ex)
             {

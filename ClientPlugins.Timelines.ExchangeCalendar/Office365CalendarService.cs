@@ -48,8 +48,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 return null;
             }
 
-            var value = JsonConvert.DeserializeObject<Office365CalendarItem[]>(array.ToString(), JsonSettings.Default);
-            return value;
+            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(array.ToString(), JsonSettings.Default);
         }
 
         public async Task<Office365TimeZoneSetting> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)

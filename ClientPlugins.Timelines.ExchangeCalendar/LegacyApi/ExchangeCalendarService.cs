@@ -30,8 +30,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
         private static IEnumerable<CalendarItemType> ReadCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType requestCalendarViewType)
         {
-            var request = new FindItemType();
-            var folderMessageRequest = (FindItemType) request;
+            var folderMessageRequest = new FindItemType();
             var itemShape = new ItemResponseShapeType() {BaseShape = DefaultShapeNamesType.Default};
             // Only the signed-in user's default calendar folder is searched, without subfolders,
             // because traversal is shallow.
@@ -57,8 +56,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
             // The cast is lazy, so a non-calendar item fails only when the caller enumerates the
             // result.
-            var returnItems = items.Items.Cast<CalendarItemType>();
-            return returnItems;
+            return items.Items.Cast<CalendarItemType>();
         }
 
     }
