@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                         // these timelines.
                                         return new DayViewLoadResult(result,
                                             Array.Empty<Finkit.ManicTime.Plugins.Folders.Folder>(),
-                                            (object) null);
+                                            null);
                                     }),
                                 null);
                         }

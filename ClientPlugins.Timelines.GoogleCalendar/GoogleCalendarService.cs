@@ -170,7 +170,7 @@ public class GoogleCalendarService
 
     private GoogleCalendarListItem MapCalendarListEntryToItem(CalendarListEntry entry)
     {
-        var item = new GoogleCalendarListItem()
+        return new GoogleCalendarListItem()
         {
             IsChecked = false,
             Summary = entry.Summary,
@@ -178,7 +178,5 @@ public class GoogleCalendarService
             Description = entry.Description,
             BackgroundColor = new SolidColorBrush(ToWpfColor(entry.BackgroundColor.ToArgb()))
         };
-
-        return item;
     }
 }

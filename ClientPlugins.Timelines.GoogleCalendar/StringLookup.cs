@@ -19,7 +19,7 @@ internal sealed class StringLookup {
         private StringTable() {
             long length;
             BinaryReader reader;
-            Stream stream = aw.lm(Assembly.GetExecutingAssembly().GetManifestResourceStream(decryptor(0)));
+            Stream stream = HiddenStringTable.Open(Assembly.GetExecutingAssembly().GetManifestResourceStream(decryptor(0)));
             reader = new BinaryReader(stream);
             length = stream.Length;
             strings = new Dictionary<int, string>();

@@ -267,8 +267,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             googleCalendarTimeline.CalendarsToShow = calendarList.Select(item => item.Id).ToArray();
             // New and edited timelines are saved differently. The edited one is the same object
             // changed above, so it is passed back to UpdateTimeline.
-            if (State.EditedTimeline == null) State.AddTimeline((Timeline)googleCalendarTimeline);
-            else State.UpdateTimeline((Timeline)googleCalendarTimeline);
+            if (State.EditedTimeline == null) State.AddTimeline(googleCalendarTimeline);
+            else State.UpdateTimeline(googleCalendarTimeline);
             return true;
         }
     }

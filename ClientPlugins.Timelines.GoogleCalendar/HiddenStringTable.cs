@@ -5,9 +5,9 @@ using System.IO;
 /// Opens the embedded table of hidden strings that StringLookup reads. The hidden strings and the
 /// way to read them are not in this source, so this decodes nothing.
 /// </summary>
-internal static class aw
+internal static class HiddenStringTable
 {
-    internal static Stream lm(Stream stream)
+    internal static Stream Open(Stream stream)
     {
         throw new NotSupportedException("The hidden string table is not in this source.");
     }
