@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		{
 			const string session = "Session";
 
-			object inlookApplication = null;
+			object outlookApplication = null;
 
 			try
 			{
@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					{
 						// Attaches to a running client first. A new instance is created only when
 						// attaching fails with a COMException.
-						inlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
+						outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
 					}
 					catch (FileNotFoundException fileNotFoundException)
 					{
@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 						ApplicationLog.WriteError(fileNotFoundException);
 
-						inlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
+						outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
 					}
 				}
 				catch (COMException comException)
@@ -65,13 +65,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 					// This runs when attaching fails. An inner FileNotFoundException that is
 					// thrown again here also escapes, because it is not a COMException.
-					inlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+					outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 				}
 
-				object outlookInterface = InvokeMember(inlookApplication, session, BindingFlags.GetProperty);
+				object outlookSession = InvokeMember(outlookApplication, session, BindingFlags.GetProperty);
 				List<Activity> activities = new List<Activity>();
 				OutlookGroups outlookCalendarGroups = new OutlookGroups();
-				object outlookNamespace = InvokeMember(inlookApplication, StringResources.Localize(24233), InvokeFlags, StringResources.Localize(24214));
+				object outlookNamespace = InvokeMember(outlookApplication, StringResources.Localize(24233), InvokeFlags, StringResources.Localize(24214));
 
 				try
 				{
@@ -103,20 +103,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 				foreach (OutlookCalendar calendar in outlookCalendars)
 				{
-					object calendarItems;
+					object calendarFolder;
 
 					// A null id means the default calendar folder. The value 9 is the folder-type
 					// argument passed to GetDefaultFolder.
 					if (calendar.OutlookCalendarId == null)
 					{
-						calendarItems = InvokeMember(outlookNamespace, "GetDefaultFolder", InvokeFlags, 9);
+						calendarFolder = InvokeMember(outlookNamespace, "GetDefaultFolder", InvokeFlags, 9);
 					}
 					else
 					{
-						calendarItems = InvokeMember(outlookInterface, "GetFolderFromID", InvokeFlags, calendar.OutlookCalendarId);
+						calendarFolder = InvokeMember(outlookSession, "GetFolderFromID", InvokeFlags, calendar.OutlookCalendarId);
 					}
 
-					object formattedCalendarItems = InvokeMember(calendarItems, "Items", InvokeFlags, null);
+					object calendarItems = InvokeMember(calendarFolder, "Items", InvokeFlags, null);
 
 					Group outlookCalendarGroup;
 					outlookCalendarGroup = getNewGroup.Invoke();
@@ -129,11 +129,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					// category land in the group of the calendar they came from.
 					outlookCalendarGroups.SetDefaultGroup(outlookCalendarGroup);
 
-					InvokeMember(formattedCalendarItems, StringResources.Localize(23864), InvokeFlags, StringResources.Localize(23869), false);
+					InvokeMember(calendarItems, StringResources.Localize(23864), InvokeFlags, StringResources.Localize(23869), false);
 					// Recurring occurrences are expanded, so the restricted items walked below can
 					// hold many items for one series.
-					InvokeMember(formattedCalendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-					object foundItems = InvokeMember(formattedCalendarItems, "Restrict", InvokeFlags, filter);
+					InvokeMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+					object foundItems = InvokeMember(calendarItems, "Restrict", InvokeFlags, filter);
 					object currentItem = InvokeMember(foundItems, StringResources.Localize(23809), InvokeFlags, null);
 					// Subject groups are built per calendar and are keyed by the lower-cased
 					// subject. "Meeting" and "meeting" share one group, which keeps the first
@@ -196,10 +196,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 							activity.TooltipDescription = tooltipDescription;
 
-							string detailsDescription = tooltipDescription;
-
-							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(detailsDescription);
-							activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(detailsDescription);
+							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipDescription);
+							activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
 
 							if (allDays)
 							{
@@ -227,19 +225,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					}
 
 					Marshal.ReleaseComObject(foundItems);
-					Marshal.ReleaseComObject(formattedCalendarItems);
 					Marshal.ReleaseComObject(calendarItems);
+					Marshal.ReleaseComObject(calendarFolder);
 				}
 
 				Marshal.ReleaseComObject(outlookNamespace);
-				Marshal.ReleaseComObject(outlookInterface);
+				Marshal.ReleaseComObject(outlookSession);
 				return activities.ToArray();
 			}
 			finally
 			{
-				if (inlookApplication != null)
+				if (outlookApplication != null)
 				{
-					Marshal.ReleaseComObject(inlookApplication);
+					Marshal.ReleaseComObject(outlookApplication);
 				}
 			}
 		}
@@ -254,28 +252,28 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 			List<OutlookCalendarFolder> outlookCalendarFolders;
 
-			object inlookApplication = null;
+			object outlookApplication = null;
 
 			try
 			{
-				inlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+				outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-				object outlookInterface = InvokeMember(inlookApplication, session, BindingFlags.GetProperty);
+				object outlookSession = InvokeMember(outlookApplication, session, BindingFlags.GetProperty);
 
-				object folder = InvokeMember(outlookInterface, folders, BindingFlags.GetProperty);
+				object folder = InvokeMember(outlookSession, folders, BindingFlags.GetProperty);
 
 				outlookCalendarFolders = new List<OutlookCalendarFolder>();
 
 				AddFolders(outlookCalendarFolders, "", folder, 0);
 
-				Marshal.ReleaseComObject(outlookInterface);
+				Marshal.ReleaseComObject(outlookSession);
 				Marshal.ReleaseComObject(folder);
 			}
 			finally
 			{
-				if (inlookApplication != null)
+				if (outlookApplication != null)
 				{
-					Marshal.ReleaseComObject(inlookApplication);
+					Marshal.ReleaseComObject(outlookApplication);
 				}
 			}
 

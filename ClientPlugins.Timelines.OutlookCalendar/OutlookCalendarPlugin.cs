@@ -16,7 +16,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     [Plugin]
     public class OutlookCalendarPlugin
     {
-        private const string NAME_PREFIX = "ManicTime.Plugin.OutlookCalendar.Name";
+        private const string PluginNameKey = "ManicTime.Plugin.OutlookCalendar.Name";
 
         /// <summary>
         /// The source and timeline type names hold the same string but are separate constants, so
@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, OutlookCalendarDayViewLoader loader, Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel, OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
         {
-            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(NAME_PREFIX)).WithAllowMultipleInstances(true);
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(PluginNameKey)).WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimelineFactory<OutlookCalendarTimeline>(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, "Outlook Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
             sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
 
-            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NAME_PREFIX)).WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(PluginNameKey)).WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
 
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
 

@@ -11,14 +11,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // When no list is stored, an empty list is written back into Properties, so items
             // added to the returned list are kept.
             get => GetPropertyValueOrDefault<List<OutlookCalendar>>(nameof (OutlookCalendars)) ?? (this.OutlookCalendars = new List<OutlookCalendar>());
-            set => this.Properties[nameof (OutlookCalendars)] = (object) value;
+            set => this.Properties[nameof (OutlookCalendars)] = value;
         }
 
         public bool UseCategories
         {
             // A missing or null stored value reads as false.
             get => this.GetPropertyValueOrDefault<bool?>("UseCategories").GetValueOrDefault();
-            set => this.Properties["UseCategories"] = (object) value;
+            set => this.Properties["UseCategories"] = value;
         }
 
         public OutlookCalendarTimeline(

@@ -235,7 +235,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
             // This test import covers today's date only. Any exception here, such as the calendar
             // store being unavailable, is caught below and keeps the wizard on this page.
-            OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories, () => timelineEntityFactory.Create<Group>(editedTimeline), () => timelineEntityFactory.Create<Activity>(editedTimeline), Clock.Now().Date, Clock.Now().AddDays(0).Date, globalAppSettings.GetSnapshot().GetDayStartShift());
+            OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories, () => timelineEntityFactory.Create<Group>(editedTimeline), () => timelineEntityFactory.Create<Activity>(editedTimeline), Clock.Now().Date, Clock.Now().Date, globalAppSettings.GetSnapshot().GetDayStartShift());
         }
         catch (Exception exception)
         {
