@@ -202,8 +202,7 @@ namespace Plugins.CustomTitle
             val = Regex.Replace(appWindowTitle, regEx, (x) =>
             {
                 replaceCount++;
-                var result = x.Result(replaceRegEx);
-                return result;
+                return x.Result(replaceRegEx);
             });
             return replaceCount > 0;
         }
